@@ -11,8 +11,8 @@ namespace UCHTrapSync
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// The Guid also serves as the Harmony id, so changing it changes which patches UnpatchSelf
-        /// removes.
+        /// The Guid also serves as the Harmony id, so changing it changes which patches
+        /// UnpatchAll(Guid) removes.
         /// </summary>
         public const string Guid = "pelmevia.uch.trapsync";
         public const string Name = "UCH Trap Sync";
@@ -76,10 +76,10 @@ namespace UCHTrapSync
         }
 
         /// <summary>
-        /// UnpatchSelf removes only patches made under this Guid; harmony stays null when the mod
+        /// UnpatchAll(Guid) removes only patches made under this Guid; harmony stays null when the mod
         /// was disabled, hence the null check.
         /// </summary>
-        void OnDestroy() => harmony?.UnpatchSelf();
+        void OnDestroy() => harmony?.UnpatchAll(Guid);
 
         /// <summary>
         /// Debug messages go out at LogLevel Debug or higher, Verbose ones only at Verbose, both as

@@ -5,6 +5,7 @@ namespace UCHTrapSync.Sync
     // Eigene Nachrichten fuer den Zeitabgleich.
     internal class MsgTsPing : MessageBase
     {
+        public const short MsgType = TsMsg.Ping;
         public int Seq;
         public double HostTime;
         /// <summary>
@@ -17,6 +18,7 @@ namespace UCHTrapSync.Sync
 
     internal class MsgTsPong : MessageBase
     {
+        public const short MsgType = TsMsg.Pong;
         public int Seq;
         public double HostTime;
         public double ClientTime;
@@ -31,6 +33,7 @@ namespace UCHTrapSync.Sync
 
     internal class MsgTsState : MessageBase
     {
+        public const short MsgType = TsMsg.State;
         public string Version;
         public double Offset;
         public double Rtt;
@@ -41,6 +44,7 @@ namespace UCHTrapSync.Sync
 
     internal class MsgTsPhaseRef : MessageBase
     {
+        public const short MsgType = TsMsg.PhaseRef;
         public int Phase;
         public double HostTime;
         public int Seed;
