@@ -4,6 +4,7 @@ using HarmonyLib;
 using UCHTrapSync;
 using UCHTrapSync.Diagnostics;
 using UCHTrapSync.Sync;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -42,5 +43,35 @@ namespace Tests
             Thread.Sleep(2000);
             Assert.Single(host.Output.Split('\n'), l => l.StartsWith($"[Info:{Plugin.Name}]"));
         }
+
+        [Fact]
+        public void Destroyed_it_removes_its_own_patches_and_no_others()
+        {
+            var other = new Harmony("tests.other");
+            other.Patch(AccessTools.Method(typeof(ProjectileLauncher), "Activate"),
+                postfix: new HarmonyMethod(typeof(LoadTests), nameof(Nothing)));
+            try
+            {
+                Object.Destroy(Game.Plugin.gameObject);
+                Assert.Empty(PatchedBy(Plugin.Guid));
+                Assert.Equal(new[] { "ProjectileLauncher.Activate" }, PatchedBy("tests.other"));
+
+                var counter = AccessTools.FieldRefAccess<ProjectileLauncher, int>("projectileCounter");
+                var crossbow = Game.Level.Launchers[0];
+                int before = counter(crossbow);
+                using var round = new Round();
+                round.Run(1.0);
+                crossbow.ShootProjectile();
+                Assert.Equal(before + 1, counter(crossbow));
+                Assert.DoesNotContain("[Info:", round.Log);
+            }
+            finally
+            {
+                other.UnpatchAll("tests.other");
+                Game.Plugin = Example.Program.LoadPlugin();
+            }
+        }
+
+        static void Nothing() { }
     }
 }
