@@ -21,19 +21,30 @@ namespace Tests
         internal static Plugin Plugin;
         internal static Level Level;
         internal static string StartLog;
+        internal static readonly int Port = FreePort();
+        internal static readonly string Lobby = "tests-" + Environment.ProcessId;
 
         static Game()
         {
-            var log = new StringWriter();
+            StartLog = Capture(() =>
+            {
+                Plugin = Program.LoadPlugin();
+                Level = new Level("host");
+                Level.Versus.WaitTime = 0.5f;
+                Level.Host(Port, Lobby);
+                Level.RunUntil(() => false, 0.2);
+            });
+        }
+
+        /// <summary>What is printed while the action runs.</summary>
+        internal static string Capture(Action action)
+        {
             var previous = Console.Out;
+            var log = new StringWriter();
             Console.SetOut(log);
-            Plugin = Program.LoadPlugin();
-            Level = new Level("host");
-            Level.Versus.WaitTime = 0.5f;
-            Level.Host(FreePort(), "tests-" + Environment.ProcessId);
-            Level.RunUntil(() => false, 0.2);
-            Console.SetOut(previous);
-            StartLog = log.ToString();
+            try { action(); }
+            finally { Console.SetOut(previous); }
+            return log.ToString();
         }
 
         internal static int FreePort()
@@ -88,11 +99,12 @@ namespace Tests
             foreach (var arg in new[] { typeof(Program).Assembly.Location, role, "--port", port.ToString(), "--lobby", lobby })
                 info.ArgumentList.Add(arg);
             process = Process.Start(info);
+            StartTime = process.StartTime;
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
         }
 
-        internal DateTime StartTime => process.StartTime;
+        internal readonly DateTime StartTime;
 
         internal string Output { get { lock (output) return output.ToString(); } }
 
@@ -113,6 +125,7 @@ namespace Tests
         public void Dispose()
         {
             if (!process.HasExited) process.Kill();
+            process.WaitForExit();
             process.Dispose();
         }
     }

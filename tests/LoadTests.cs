@@ -52,6 +52,7 @@ namespace Tests
                 postfix: new HarmonyMethod(typeof(LoadTests), nameof(Nothing)));
             try
             {
+                using (var round = new Round()) Assert.True(round.RunUntil("[Sync] id=1 modus=Local"));
                 Object.Destroy(Game.Plugin.gameObject);
                 Assert.Empty(PatchedBy(Plugin.Guid));
                 Assert.Equal(new[] { "ProjectileLauncher.Activate" }, PatchedBy("tests.other"));
@@ -59,11 +60,8 @@ namespace Tests
                 var counter = AccessTools.FieldRefAccess<ProjectileLauncher, int>("projectileCounter");
                 var crossbow = Game.Level.Launchers[0];
                 int before = counter(crossbow);
-                using var round = new Round();
-                round.Run(1.0);
-                crossbow.ShootProjectile();
+                Assert.DoesNotContain("[Shot]", Game.Capture(crossbow.ShootProjectile));
                 Assert.Equal(before + 1, counter(crossbow));
-                Assert.DoesNotContain("[Info:", round.Log);
             }
             finally
             {
