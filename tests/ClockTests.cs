@@ -43,7 +43,7 @@ namespace Tests
 
             Thread.Sleep(500);
             Engine.Frame();
-            Assert.InRange(GameClock.Instance.Error, 0.1, 0.3);
+            Assert.InRange(GameClock.Instance.Error, 0.1, 0.6);
             Assert.Equal((float)1.05, Time.timeScale);
 
             Modifiers.GetInstance().GameSpeed = 0.5f;

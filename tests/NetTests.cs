@@ -44,6 +44,9 @@ namespace Tests
             _ = Game.Level;
         }
 
+        /// <summary>"r=N.1" of the last run in the log.</summary>
+        static string LastRun(string log) => Regex.Matches(log, @"\[Run\] (r=\d+\.1) ").Last().Groups[1].Value;
+
         static string Utc(string log, string pattern) => Regex.Matches(log, pattern + @".* utc=(\S+)").Last().Groups[1].Value;
 
         static double Apart(string utcA, string utcB) =>
@@ -64,7 +67,7 @@ namespace Tests
         {
             Assert.Contains("[Net] Runden-Referenz gesetzt (Host, Phase Play)", pair.Host);
             Assert.Contains("[Net] Runden-Referenz gesetzt (vom Host, Offset ", pair.Client);
-            Assert.InRange(Apart(Utc(pair.Host, @"\[Run\] r=2\.1"), Utc(pair.Client, @"\[Run\] r=2\.1")), 0, 40);
+            Assert.InRange(Apart(Utc(pair.Host, @"\[Run\] "), Utc(pair.Client, @"\[Run\] ")), 0, 40);
             Assert.Contains("[Clock] Lauf beendet (Phase Score)", pair.Host);
             Assert.Contains("[Clock] Lauf beendet (Phase Score)", pair.Client);
         }
@@ -74,10 +77,11 @@ namespace Tests
         {
             Assert.Contains("[Sync] id=1 modus=Shared", pair.Host);
             Assert.Contains("[Sync] id=1 modus=Shared", pair.Client);
-            var shots = Regex.Matches(pair.Host, @"\[Shot\] r=2\.1 (id=\d n=\d+) ").Select(m => m.Groups[1].Value).ToArray();
+            string host = LastRun(pair.Host), client = LastRun(pair.Client);
+            var shots = Regex.Matches(pair.Host, $@"\[Shot\] {host} (id=\d n=\d+) ").Select(m => m.Groups[1].Value).ToArray();
             Assert.True(shots.Length >= 6, pair.Host);
             foreach (var shot in shots)
-                Assert.InRange(Apart(Utc(pair.Host, @"\[Shot\] r=2\.1 " + shot + " "), Utc(pair.Client, @"\[Shot\] r=2\.1 " + shot + " ")), 0, 40);
+                Assert.InRange(Apart(Utc(pair.Host, $@"\[Shot\] {host} {shot} "), Utc(pair.Client, $@"\[Shot\] {client} {shot} ")), 0, 40);
         }
 
         [Fact]
@@ -106,6 +110,9 @@ namespace Tests
             msg.Serialize(writer);
             return new NetworkMessage { conn = new NetworkConnection { connectionId = 99 }, reader = new NetworkReader(writer.ToArray()) };
         }
+
+        /// <summary>Plays until the host has no client left and has said so.</summary>
+        static bool Alone() => Level.RunUntil(() => NetSync.Instance.StatusLine == "Netz-Sync: aus (keine Mitspieler verbunden)", 5);
 
         static (bool, string) Presence(CSteamID lobby)
         {
@@ -186,7 +193,7 @@ namespace Tests
         public void The_host_tells_why_the_lobby_is_not_synced()
         {
             var lobby = Game.Level.Steam.SteamLobby.LobbyID;
-            Assert.True(Level.RunUntil(() => LobbyManager.instance.CountClients() == 0, 5));
+            Assert.True(Alone());
             Assert.Equal((false, "keine Mitspieler verbunden"), Presence(lobby));
             using (new ExampleProcess("client", Game.Port, Game.Lobby))
             {
@@ -199,7 +206,7 @@ namespace Tests
                 SteamMatchmaking.SetLobbyMemberData(lobby, PresenceKey, Plugin.Version);
             }
             Assert.Equal((false, "Steam-Lobby hat 1 Mitglied(er), verbunden sind 2"), Presence(lobby));
-            Assert.True(Level.RunUntil(() => LobbyManager.instance.CountClients() == 0, 5));
+            Assert.True(Alone());
         }
 
         [Fact]
@@ -221,7 +228,7 @@ namespace Tests
                 Assert.True(round.RunUntil("[Run]", 2));
                 Assert.Contains("[Sync] id=1 modus=Shared", round.Log);
             }
-            Assert.True(Level.RunUntil(() => LobbyManager.instance.CountClients() == 0, 5));
+            Assert.True(Alone());
             Level.RunUntil(() => false, 1.1);
             Assert.Equal(0.1f, transform.sendInterval);
         }

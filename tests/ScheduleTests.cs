@@ -92,11 +92,11 @@ namespace Tests
             Assert.Single(Shots(round.Log));
             Assert.Contains("[Sync] id=2 n=1 ", round.Log);
 
-            int lines = round.Log.Length;
+            int shots = Regex.Matches(round.Log, @"\[(Shot|Hockey)\]").Count;
             Time.timeScale = 0f;
             round.Run(1.5);
             Time.timeScale = 1f;
-            Assert.Equal(lines, round.Log.Length);
+            Assert.Equal(shots, Regex.Matches(round.Log, @"\[(Shot|Hockey)\]").Count);
             round.Run(0.1);
             Assert.InRange(GameClock.Instance.Error, -0.05, 0.05);
             Assert.True(round.RunUntil("[Sync] id=1 n=2 "));
