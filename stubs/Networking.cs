@@ -198,7 +198,7 @@ namespace UnityEngine.Networking
         public bool hasAuthority { get; set; }
     }
 
-    public enum TransformSyncMode { SyncNone, SyncTransform }
+    public enum TransformSyncMode { SyncTransform }
 
     /// <summary>Only its settings: the stand-in moves nothing.</summary>
     public class NetworkTransform : NetworkBehaviour

@@ -53,7 +53,7 @@ namespace Tests
             try
             {
                 using (var round = new Round()) Assert.True(round.RunUntil("[Sync] id=1 modus=Local"));
-                Object.Destroy(Game.Plugin.gameObject);
+                Object.Destroy(Game.Plugin);
                 Assert.Empty(PatchedBy(Plugin.Guid));
                 Assert.Equal(new[] { "ProjectileLauncher.Activate" }, PatchedBy("tests.other"));
 
@@ -66,6 +66,7 @@ namespace Tests
             finally
             {
                 other.UnpatchAll("tests.other");
+                Object.Destroy(Game.Plugin.gameObject);
                 Game.Plugin = Example.Program.LoadPlugin();
             }
         }
