@@ -115,11 +115,10 @@ namespace Tests
             return Output.Contains(text);
         }
 
-        internal bool WaitForExit(double seconds)
+        /// <summary>Waits that long for the process to end, then for the rest of its output.</summary>
+        internal void WaitForExit(double seconds)
         {
-            if (!process.WaitForExit(TimeSpan.FromSeconds(seconds))) return false;
-            process.WaitForExit();
-            return true;
+            if (process.WaitForExit(TimeSpan.FromSeconds(seconds))) process.WaitForExit();
         }
 
         public void Dispose()
