@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UCHTrapSync.Diagnostics;
-using UnityEngine;
 
 namespace UCHTrapSync.Patches
 {

@@ -1,6 +1,4 @@
-using System;
 using UnityEngine;
-using static UCHTrapSync.Sync.LauncherScheduler;
 
 namespace UCHTrapSync.Sync
 {
