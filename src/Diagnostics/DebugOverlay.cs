@@ -1,3 +1,4 @@
+using UCHTrapSync.Sync;
 using UnityEngine;
 
 namespace UCHTrapSync.Diagnostics
@@ -33,9 +34,9 @@ namespace UCHTrapSync.Diagnostics
                 $"Echtzeit +{RoundClock.RealElapsed:F2}s  Spielzeit +{RoundClock.GameElapsed:F2}s  " +
                 $"Lag {RoundClock.RealElapsed - RoundClock.GameElapsed:F3}s\n" +
                 $"Launcher aktiv: {RoundClock.ActiveLaunchers}  Letzter Schuss: {RoundClock.LastShot}\n" +
-                (Sync.NetSync.Instance != null ? Sync.NetSync.Instance.StatusLine : "Netz-Sync: -") + "\n" +
-                (Sync.GameClock.Instance != null && Sync.GameClock.Instance.Running
-                    ? $"Spieluhr: Fehler {Sync.GameClock.Instance.Error * 1000:F1} ms, timeScale {Time.timeScale:F3}"
+                (NetSync.Instance != null ? NetSync.Instance.StatusLine : "Netz-Sync: -") + "\n" +
+                (GameClock.Instance != null && GameClock.Instance.Running
+                    ? $"Spieluhr: Fehler {GameClock.Instance.Error * 1000:F1} ms, timeScale {Time.timeScale:F3}"
                     : "Spieluhr: nicht gekoppelt");
 
             // Fixed height fits the six text lines at font size 14; more lines would be clipped.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace UCHTrapSync.Diagnostics
 {
@@ -74,8 +75,7 @@ namespace UCHTrapSync.Diagnostics
                 Character[] chars = UnityEngine.Object.FindObjectsOfType<Character>();
                 foreach (Character ch in chars)
                 {
-                    UnityEngine.Networking.NetworkTransform nt =
-                        ch.GetComponent<UnityEngine.Networking.NetworkTransform>();
+                    NetworkTransform nt = ch.GetComponent<NetworkTransform>();
                     // Characters without a NetworkTransform have no sync settings to report, so
                     // they are skipped.
                     if (nt == null) continue;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UCHTrapSync.Diagnostics;
+using UCHTrapSync.Sync;
 
 namespace UCHTrapSync.Patches
 {
@@ -16,7 +17,7 @@ namespace UCHTrapSync.Patches
             var vc = __instance as VersusControl;
             // Only a positive game value is taken, so a zero window never replaces the last known
             // one.
-            if (vc != null && vc.WaitTime > 0f) UCHTrapSync.Sync.SyncClock.WaitTime = vc.WaitTime;
+            if (vc != null && vc.WaitTime > 0f) SyncClock.WaitTime = vc.WaitTime;
             RoundClock.OnPlayPhase(__instance.GetType().Name);
         }
     }
@@ -28,7 +29,7 @@ namespace UCHTrapSync.Patches
         static void Postfix(GameControl.GamePhase phase)
         {
             // Runs only on the host; clients react through RpcStartPhase instead.
-            if (RoundClock.IsHost()) UCHTrapSync.Sync.SyncClock.HostPhaseStarted(phase);
+            if (RoundClock.IsHost()) SyncClock.HostPhaseStarted(phase);
         }
     }
 
@@ -39,7 +40,7 @@ namespace UCHTrapSync.Patches
         {
             RoundClock.OnRpcStartPhase(phase.ToString());
             // Der Host tickt nicht über RpcStartPhase - sein Schritt kam normal oben an
-            if (!RoundClock.IsHost()) UCHTrapSync.Sync.SyncClock.ClientPhaseReceived(phase);
+            if (!RoundClock.IsHost()) SyncClock.ClientPhaseReceived(phase);
         }
     }
 
@@ -66,7 +67,7 @@ namespace UCHTrapSync.Patches
                 $"initialDelay={__instance.initialDelay:F3} lastShot={__instance.lastShot:F3} " +
                 $"animator={__instance.ShootAnimator != null} ammo='{(__instance.Ammo != null ? __instance.Ammo.name : "null")}'");
             AnimatorDump.Dump(__instance);
-            UCHTrapSync.Sync.LauncherScheduler.Attach(__instance);
+            LauncherScheduler.Attach(__instance);
         }
     }
 
@@ -76,7 +77,7 @@ namespace UCHTrapSync.Patches
         static void Postfix(ProjectileLauncher __instance)
         {
             RoundClock.OnLauncherActivated(__instance);
-            UCHTrapSync.Sync.LauncherScheduler.For(__instance)?.OnActivated();
+            LauncherScheduler.For(__instance)?.OnActivated();
         }
     }
 
@@ -90,7 +91,7 @@ namespace UCHTrapSync.Patches
             __state = __instance.shooting;
             // Runs before the original FixedUpdate so the scheduler can neutralise the game's own
             // timer first.
-            UCHTrapSync.Sync.LauncherScheduler.For(__instance)?.ParkOriginalTimer();
+            LauncherScheduler.For(__instance)?.ParkOriginalTimer();
         }
 
         static void Postfix(ProjectileLauncher __instance, bool __state)
@@ -111,7 +112,7 @@ namespace UCHTrapSync.Patches
         {
             // Counter before the shot; a change afterwards means a projectile really spawned.
             __state = projectileCounter(__instance);
-            var sched = UCHTrapSync.Sync.LauncherScheduler.For(__instance);
+            var sched = LauncherScheduler.For(__instance);
             // Returning false skips the original, so a controlled launcher only fires inside the
             // scheduler's firing window.
             return sched == null || !sched.Controlled || sched.FiringNow;
@@ -149,7 +150,7 @@ namespace UCHTrapSync.Patches
             if (__state || !Plugin.AlignStart.Value) return;
 
             double age;
-            if (UCHTrapSync.Sync.SyncClock.TryGetPhaseAge(out age))
+            if (SyncClock.TryGetPhaseAge(out age))
             {
                 // Setting readyTimer to the reference's age makes every player's wait end at the
                 // same real moment.
@@ -157,7 +158,7 @@ namespace UCHTrapSync.Patches
                 return;
             }
             // Host wartet, bis seine eigene Referenz gesetzt ist
-            if (UCHTrapSync.Sync.SyncClock.HostMustWaitForPhaseRef)
+            if (SyncClock.HostMustWaitForPhaseRef)
                 readyTimer(__instance) = 0f;
         }
 
@@ -166,7 +167,7 @@ namespace UCHTrapSync.Patches
             if (!__state && runStarted(__instance))
             {
                 RoundClock.BeginRunIfNewFrame();
-                UCHTrapSync.Sync.GameClock.Instance?.StartRun();
+                GameClock.Instance?.StartRun();
             }
         }
     }

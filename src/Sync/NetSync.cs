@@ -98,10 +98,10 @@ namespace UCHTrapSync.Sync
             {
                 // Without a passed presence check or an active server there is nothing to compare,
                 // so sync is off.
-                if (!allModded || !UnityEngine.Networking.NetworkServer.active) return false;
+                if (!allModded || !NetworkServer.active) return false;
                 int n = 0;
                 double now = SyncClock.Now;
-                foreach (var conn in UnityEngine.Networking.NetworkServer.connections)
+                foreach (var conn in NetworkServer.connections)
                 {
                     // hostId -1 marks the host's local connection, which is neither pinged nor
                     // counted.
@@ -204,9 +204,9 @@ namespace UCHTrapSync.Sync
                 lm.client.RegisterHandler(MsgTsPhaseRef.MsgType, OnPhaseRef);
             }
 
-            if (lm.IsHost && UnityEngine.Networking.NetworkServer.active)
+            if (lm.IsHost && NetworkServer.active)
             {
-                UnityEngine.Networking.NetworkServer.RegisterHandler(MsgTsPong.MsgType, OnPong);
+                NetworkServer.RegisterHandler(MsgTsPong.MsgType, OnPong);
 
                 // Presence is re-evaluated every tick, since players can join or leave at any
                 // time.
@@ -302,7 +302,7 @@ namespace UCHTrapSync.Sync
             var ping = new MsgTsPing();
             // One sequence number per round; all recipients share it, and it only appears in logs.
             ping.Seq = ++seq;
-            foreach (var conn in UnityEngine.Networking.NetworkServer.connections)
+            foreach (var conn in NetworkServer.connections)
             {
                 if (conn == null || conn.hostId == -1) continue;
                 // The timestamp is taken per recipient, so time spent sending to earlier
@@ -318,7 +318,7 @@ namespace UCHTrapSync.Sync
             foreach (var id in peers.Keys)
             {
                 bool found = false;
-                foreach (var conn in UnityEngine.Networking.NetworkServer.connections)
+                foreach (var conn in NetworkServer.connections)
                     if (conn != null && conn.connectionId == id) { found = true; break; }
                 if (!found) staleIds.Add(id);
             }
@@ -370,7 +370,7 @@ namespace UCHTrapSync.Sync
         internal void SendPhaseRef(int phase, double hostTime, int seed)
         {
             var msg = new MsgTsPhaseRef { Phase = phase, HostTime = hostTime, Seed = seed };
-            foreach (var conn in UnityEngine.Networking.NetworkServer.connections)
+            foreach (var conn in NetworkServer.connections)
                 if (conn != null && conn.hostId != -1) conn.Send(MsgTsPhaseRef.MsgType, msg);
         }
 
