@@ -29,7 +29,7 @@ namespace UCHTrapSync.Diagnostics
             // Lag is real time minus game time since the run began; a positive value means game
             // time fell behind.
             string text =
-                $"UCH Trap Sync {Plugin.Version}  {(RoundClock.IsHost() ? "HOST" : "CLIENT")}  Ping {ping} ms\n" +
+                $"{Plugin.Name} {Plugin.Version}  {(RoundClock.IsHost() ? "HOST" : "CLIENT")}  Ping {ping} ms\n" +
                 $"Runde {RoundClock.Round}.{RoundClock.Run}  {(RoundClock.Running ? "läuft" : "wartet")}\n" +
                 $"Echtzeit +{RoundClock.RealElapsed:F2}s  Spielzeit +{RoundClock.GameElapsed:F2}s  " +
                 $"Lag {RoundClock.RealElapsed - RoundClock.GameElapsed:F3}s\n" +
