@@ -6,8 +6,6 @@ using UCHTrapSync.Sync;
 
 namespace UCHTrapSync.Patches
 {
-    // ------------------------------------------------------------- Instanzrunden
-
     [HarmonyPatch(typeof(GameControl), "ToPlayMode")]
     static class GameControl_ToPlayMode_Patch
     {
@@ -53,8 +51,6 @@ namespace UCHTrapSync.Patches
             RoundClock.OnOtherShot("Hockey", __instance.ID);
         }
     }
-
-    // ------------------------------------------------------------- Mechaniktrefferquote
 
     /// <summary>Jeder Launcher-Start wird protokolliert und an den Takt gehängt.</summary>
     [HarmonyPatch(typeof(ProjectileLauncher), "Start")]
